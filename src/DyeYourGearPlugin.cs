@@ -51,7 +51,7 @@ public sealed class DyeYourGearPlugin : BaseUnityPlugin
         Instance = this;
         harmony = new Harmony(PluginId);
         // Harmony patches from the whole assembly are applied. OnDestroy removes them with
-        // UnpatchSelf.
+        // UnpatchAll for its own id.
         harmony.PatchAll(typeof(DyeYourGearPlugin).Assembly);
         CreateWheel();
         Logger.LogInfo("Dye Your Gear 0.1.25 loaded (client-only; server mod not required).");
@@ -63,7 +63,7 @@ public sealed class DyeYourGearPlugin : BaseUnityPlugin
     {
         pickerControls.Cancel();
         RestoreCursor();
-        if (harmony != null) harmony.UnpatchSelf();
+        if (harmony != null) harmony.UnpatchAll(harmony.Id);
         if (wheel) Destroy(wheel);
         playerPreview.Dispose();
         DyeVisuals.DisposeTextures();
