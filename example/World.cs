@@ -263,6 +263,8 @@ public sealed class World
         var zdo = Player.GetComponent<ZNetView>().GetZDO();
         built.Remove(Player.gameObject);
         Object.Destroy(Player.gameObject);
+        // Logging out leaves a frame without a local player, as the game has between characters.
+        Frame();
         Player = BuildPlayer("Player", Vector3.zero);
         Player.GetComponent<ZNetView>().SetZDO(zdo, ZNetView.LocalClient);
         Player.m_localPlayer = Player;

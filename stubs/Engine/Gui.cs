@@ -102,7 +102,7 @@ namespace UnityEngine
         /// <summary>Stand-in only: a piece of text the GUI drew, with where it landed on screen.</summary>
         public class DrawnText
         {
-            public string kind; // "label", "button", "box" or "window"
+            public string kind; // "label", "button", "box", "window" or "texture"
             public string text;
             public Rect screenRect;
             public bool enabled;
@@ -198,10 +198,10 @@ namespace UnityEngine
         static float SliderValue(Rect position, float x, float left, float right) =>
             position.width > 0f ? Mathf.Lerp(left, right, (x - position.x) / position.width) : left;
 
-        // Nothing is rasterised; textures need no recording for the host to print the screen.
-        public static void DrawTexture(Rect position, Texture image) { }
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) { }
-        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend) { }
+        // Nothing is rasterised; a texture is recorded by its name, so that the host can print what is shown.
+        public static void DrawTexture(Rect position, Texture image) => Record("texture", image ? image.name : null, position);
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) => DrawTexture(position, image);
+        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend) => DrawTexture(position, image);
 
         /// <summary>Draws the window at once: func runs with the origin at the window's corner, clipped to it.</summary>
         public static Rect Window(int id, Rect clientRect, WindowFunction func, string text, GUIStyle style)

@@ -376,8 +376,9 @@ namespace UnityEngine
         {
             MethodInfo method = Find(c.GetType(), message);
             if (method == null) return;
+            // As in the engine, a behaviour that throws is logged and the others go on.
             try { method.Invoke(c, null); }
-            catch (TargetInvocationException e) { throw e.InnerException; }
+            catch (TargetInvocationException e) { Console.WriteLine($"[Error  : Unity Log] {e.InnerException}"); }
         }
     }
 }

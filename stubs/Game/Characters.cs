@@ -182,7 +182,7 @@ public class PlayerController : MonoBehaviour
     public bool TakeInput()
     {
         Player player = GetComponent<Player>();
-        return player && player == Player.m_localPlayer && player.TakeInput();
+        return player && player == Player.m_localPlayer && !Menu.IsVisible() && !InventoryGui.IsVisible();
     }
 
     void Update()

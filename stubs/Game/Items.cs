@@ -155,7 +155,8 @@ public class ItemDrop : MonoBehaviour
     {
         foreach (ItemDrop other in FindObjectsOfType<ItemDrop>())
         {
-            if (other == this || !m_itemData.IsSameType(other.m_itemData)) continue;
+            ItemData item = other.m_itemData;
+            if (other == this || item.m_shared.m_name != m_itemData.m_shared.m_name || item.m_quality != m_itemData.m_quality) continue;
             int room = other.m_itemData.m_shared.m_maxStackSize - other.m_itemData.m_stack;
             if (room <= 0) continue;
             int moved = Math.Min(room, m_itemData.m_stack);

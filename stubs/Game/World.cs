@@ -36,7 +36,7 @@ public class ZNetView : MonoBehaviour
 /// <summary>Game input: buttons by name and the gamepad's sticks and triggers, set by the host each frame.</summary>
 public static class ZInput
 {
-    static readonly HashSet<string> down = new HashSet<string>(), held = new HashSet<string>(), reset = new HashSet<string>();
+    static readonly HashSet<string> down = new HashSet<string>(), held = new HashSet<string>(), reset = new HashSet<string>(), tapped = new HashSet<string>();
     static float leftX, leftY, rightX, rightY, leftTrigger, rightTrigger;
     static bool mouseActive = true;
 
@@ -52,14 +52,15 @@ public static class ZInput
     public static float GetJoyRTrigger() => rightTrigger;
     public static bool IsMouseActive() => mouseActive;
 
-    public static void PressButton(string name) { down.Add(name); held.Add(name); mouseActive = false; }
-    public static void HoldButton(string name) { held.Add(name); mouseActive = false; }
+    /// <summary>A press lasts one frame, unless the button is held.</summary>
+    public static void PressButton(string name) { down.Add(name); if (held.Add(name)) tapped.Add(name); mouseActive = false; }
+    public static void HoldButton(string name) { held.Add(name); tapped.Remove(name); mouseActive = false; }
     public static void ReleaseButton(string name) => held.Remove(name);
     public static void SetStick(bool left, float x, float y) { if (left) { leftX = x; leftY = y; } else { rightX = x; rightY = y; } mouseActive = false; }
     public static void SetTrigger(bool left, float value) { if (left) leftTrigger = value; else rightTrigger = value; mouseActive = false; }
     public static void SetMouseActive() => mouseActive = true;
     /// <summary>Ends the frame: presses are over, held buttons stay.</summary>
-    public static void EndFrame() { down.Clear(); reset.Clear(); }
+    public static void EndFrame() { down.Clear(); reset.Clear(); held.ExceptWith(tapped); tapped.Clear(); }
 }
 
 /// <summary>The game's cursor request, which drives the engine's cursor.</summary>
