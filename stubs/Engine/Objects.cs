@@ -37,7 +37,6 @@ namespace UnityEngine
         public override string ToString() => name;
 
         public static void Destroy(Object o) { if (o) o.DestroyNow(); }
-        public static void DestroyImmediate(Object o) => Destroy(o);
         internal virtual void DestroyNow() { destroyed = true; }
         // There are no scenes to unload, so nothing is ever dropped on a scene change.
         public static void DontDestroyOnLoad(Object o) { }
@@ -69,7 +68,6 @@ namespace UnityEngine
 
         public static T[] FindObjectsOfType<T>() where T : Object =>
             GameObject.All.Where(g => g && g.activeInHierarchy).SelectMany(g => g.components).OfType<T>().Where(c => c).ToArray();
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
     }
 
     public sealed class GameObject : Object
@@ -209,7 +207,6 @@ namespace UnityEngine
             }
             return current;
         }
-        public Transform root => parentTransform ? parentTransform.root : this;
 
         public Matrix4x4 localToWorldMatrix => parentTransform ? parentTransform.localToWorldMatrix * Matrix4x4.TRS(localPosition, localRotation, localScale) : Matrix4x4.TRS(localPosition, localRotation, localScale);
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
@@ -231,7 +228,6 @@ namespace UnityEngine
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint(p);
         public void LookAt(Vector3 target, Vector3 worldUp) => rotation = Quaternion.LookRotation(target - position, worldUp);
         public void LookAt(Vector3 target) => LookAt(target, Vector3.up);
-        public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
     }
 
     /// <summary>Copies a tree of objects the way the engine's serialiser does for Instantiate.</summary>
@@ -327,7 +323,6 @@ namespace UnityEngine
         {
             Time.unscaledDeltaTime = deltaTime;
             Time.unscaledTime += deltaTime;
-            Time.frameCount++;
             foreach (string message in new[] { "Update", "LateUpdate" })
                 foreach (Behaviour b in Live()) if (b.isActiveAndEnabled && b) Send(b, message);
             var events = Events.ToList();

@@ -175,8 +175,6 @@ public class Inventory
     public Action m_onChanged;
 
     public Inventory(string name, int width, int height) { m_name = name; m_width = width; m_height = height; }
-    public int GetWidth() => m_width;
-    public int GetHeight() => m_height;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public ItemDrop.ItemData GetItemAt(int x, int y) => m_inventory.FirstOrDefault(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
     public int CountItems(string name) => m_inventory.Where(i => i.m_shared.m_name == name).Sum(i => i.m_stack);
@@ -375,12 +373,9 @@ public class ZPackage
     }
     public void Write(int value) => writer.Write(value);
     public void Write(bool value) => writer.Write(value);
-    public void Write(float value) => writer.Write(value);
     public void Write(string value) => writer.Write(value ?? "");
     public int ReadInt() => reader.ReadInt32();
     public bool ReadBool() => reader.ReadBoolean();
-    public float ReadSingle() => reader.ReadSingle();
     public string ReadString() => reader.ReadString();
     public byte[] GetArray() => stream.ToArray();
-    public void SetPos(int position) => stream.Position = position;
 }
