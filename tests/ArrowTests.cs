@@ -49,10 +49,10 @@ public class ArrowTests
         Assert.Equal(0, host.World.RemoteShot.GetComponent<ZNetView>().GetZDO().GetInt("DYG.ProjectileColour"));
         Assert.Null(host.World.RemoteShot.GetComponentInChildren<Renderer>().PropertyBlock(0));
 
-        // Red and plain arrows lie as separate drops; wood still merges.
+        // Red and plain arrows lie as separate drops, neither taking from the other; wood still merges.
         Assert.DoesNotContain("merged", host.Run("drop ArrowWood"));
-        var drops = Object.FindObjectsOfType<ItemDrop>().Where(d => d.m_itemData.m_shared.m_name == "Wood arrow").Select(d => d.m_itemData.m_customData.GetValueOrDefault(Dye)).OrderBy(d => d);
-        Assert.Equal(new[] { null, "FF1C1C" }, drops);
+        var drops = Object.FindObjectsOfType<ItemDrop>().Where(d => d.m_itemData.m_shared.m_name == "Wood arrow").Select(d => (d.m_itemData.m_customData.GetValueOrDefault(Dye), d.m_itemData.m_stack)).OrderBy(d => d.Item1);
+        Assert.Equal(new[] { ((string?)null, 19), ("FF1C1C", 99) }, drops);
         Assert.Contains("merged into a drop beside it", host.Run("drop Wood", "give Wood 5", "drop Wood"));
     }
 

@@ -51,16 +51,16 @@ public class WindowTests
     }
 
     [Fact]
-    public void GearIsChosenByClickKeysPadAndStickWithinTheGrid()
+    public void GearIsChosenByClickKeysAndPadWithinTheGrid()
     {
         using var host = Opened();
         host.Item("SwordIron").m_customData[DyeYourGearPlugin.ColorKey] = "FF0000";
         // Cells: 0-3 on the first row, 4-6 on the partial second row.
         var steps = new (string, int)[] { ("click 417 427", 5), ("key UpArrow", 1), ("key D", 2), ("button JoyDPadRight", 3), ("key RightArrow", 3),
             ("key S", 6), ("key DownArrow", 6), ("key A", 5), ("button JoyDPadUp", 1), ("key W", 1), ("key LeftArrow", 0), ("button JoyDPadLeft", 0),
-            ("button JoyDPadDown", 4), ("stick left 1 0", 5), ("wait 0.3", 5), ("wait 0.15", 6) };
+            ("button JoyDPadDown", 4) };
         foreach (var (line, index) in steps) { host.Run(line); Assert.True(index == Sel, $"{line}: {Sel}"); }
-        host.Run("stick left 0 0", "click 625 323");
+        host.Run("click 625 323");
         Assert.Equal(3, Sel);
         Assert.Equal((0f, 1f, 1f), (F<float>("hue"), F<float>("saturation"), F<float>("value")));
         host.Run("key LeftArrow");

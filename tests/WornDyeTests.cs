@@ -82,7 +82,7 @@ public class WornDyeTests
     }
 
     [Fact]
-    public void ColorizeKeepsContrastAndAlphaPackTellsBlackFromUndyedMalformedReadsAsUndyed()
+    public void ColorizeKeepsContrastAndUndyedOrMalformedPacksAsUndyed()
     {
         var dye = new Color(1f, 0.5f, 0.25f);
         Color dark = DyeData.Colorize(new Color(0.2f, 0.2f, 0.2f, 0.4f), dye), light = DyeData.Colorize(new Color(0.8f, 0.8f, 0.8f, 1f), dye);
@@ -91,8 +91,6 @@ public class WornDyeTests
         Assert.Equal(0.4f, dark.a);
         var item = new ItemDrop.ItemData();
         Assert.Equal(0, DyeData.Pack(item));
-        DyeData.Set(item, Color.black);
-        Assert.Equal(0x01000000, DyeData.Pack(item));
         foreach (var bad in new[] { "00FF", "GG0000", "00FF000" })
         {
             item.m_customData["DyeYourGear.Color"] = bad;

@@ -116,7 +116,6 @@ namespace UnityEngine
         public static Color color { get; set; } = Color.white;
         public static Color backgroundColor { get; set; } = Color.white;
         public static bool enabled { get; set; } = true;
-        public static bool changed { get; set; }
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
         public static GUISkin skin { get; } = new GUISkin();
 
@@ -136,7 +135,6 @@ namespace UnityEngine
             spaces.Clear();
             matrix = Matrix4x4.identity;
             enabled = true;
-            changed = false;
             color = backgroundColor = Color.white;
         }
 
@@ -145,12 +143,10 @@ namespace UnityEngine
 
         internal static Vector2 ToLocal(Vector2 screen) => (Vector2)matrix.inverse.MultiplyPoint(screen) - Origin;
 
-        public static void Label(Rect position, string text) => Label(position, text, skin.label);
         public static void Label(Rect position, string text, GUIStyle style) => Record("label", text, position);
         public static void Box(Rect position, string text) => Box(position, text, skin.box);
         public static void Box(Rect position, string text, GUIStyle style) => Record("box", text, position);
 
-        public static bool Button(Rect position, string text) => Button(position, text, skin.button);
         public static bool Button(Rect position, string text, GUIStyle style)
         {
             int id = GUIUtility.GetControlID(FocusType.Passive);
@@ -166,7 +162,7 @@ namespace UnityEngine
                     GUIUtility.hotControl = 0;
                     e.Use();
                     // Released elsewhere, or disabled meanwhile, it is no click.
-                    if (enabled && Hit(position, e.mousePosition)) { changed = true; return true; }
+                    if (enabled && Hit(position, e.mousePosition)) return true;
                     break;
             }
             return false;
@@ -190,9 +186,7 @@ namespace UnityEngine
                     if (GUIUtility.hotControl == id) { GUIUtility.hotControl = 0; e.Use(); }
                     break;
             }
-            result = Mathf.Clamp(result, Mathf.Min(leftValue, rightValue), Mathf.Max(leftValue, rightValue));
-            if (result != value) changed = true;
-            return result;
+            return Mathf.Clamp(result, Mathf.Min(leftValue, rightValue), Mathf.Max(leftValue, rightValue));
         }
 
         static float SliderValue(Rect position, float x, float left, float right) =>

@@ -17,29 +17,26 @@ namespace UnityEngine
     /// <summary>Input as the engine samples it once a frame; the host sets it (stand-in only) before RunFrame.</summary>
     public static class Input
     {
-        static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>();
-        static readonly bool[] buttonHeld = new bool[3], buttonDown = new bool[3], buttonUp = new bool[3];
+        static readonly HashSet<KeyCode> down = new HashSet<KeyCode>();
+        static readonly bool[] buttonHeld = new bool[3], buttonDown = new bool[3];
         // Kept in top-left GUI coordinates, the way the host thinks, and flipped on read.
         static Vector2 guiMouse;
 
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
-        public static bool GetKey(KeyCode key) => held.Contains(key);
         public static bool GetMouseButton(int button) => Valid(button) && buttonHeld[button];
         public static bool GetMouseButtonDown(int button) => Valid(button) && buttonDown[button];
-        public static bool GetMouseButtonUp(int button) => Valid(button) && buttonUp[button];
         /// <summary>Engine convention: pixels from the bottom-left corner of the screen.</summary>
         public static Vector3 mousePosition => new Vector3(guiMouse.x, Screen.height - guiMouse.y, 0f);
 
-        /// <summary>Stand-in only: a key tapped this frame (down and held until the frame ends).</summary>
-        public static void PressKey(KeyCode key) { down.Add(key); held.Add(key); }
+        /// <summary>Stand-in only: a key tapped this frame.</summary>
+        public static void PressKey(KeyCode key) => down.Add(key);
         /// <summary>Stand-in only: the mouse position in top-left GUI/screen coordinates.</summary>
         public static void SetMousePosition(float guiX, float guiY) => guiMouse = new Vector2(guiX, guiY);
-        /// <summary>Stand-in only: presses or releases a mouse button; a change shows as down/up for this frame.</summary>
+        /// <summary>Stand-in only: presses or releases a mouse button; a press shows as down for this frame.</summary>
         public static void SetMouseButton(int button, bool isDown)
         {
             if (!Valid(button)) return;
             if (isDown && !buttonHeld[button]) buttonDown[button] = true;
-            if (!isDown && buttonHeld[button]) buttonUp[button] = true;
             buttonHeld[button] = isDown;
         }
 
@@ -49,8 +46,7 @@ namespace UnityEngine
         internal static void EndFrame()
         {
             down.Clear();
-            held.Clear();
-            for (int i = 0; i < buttonDown.Length; i++) buttonDown[i] = buttonUp[i] = false;
+            for (int i = 0; i < buttonDown.Length; i++) buttonDown[i] = false;
         }
 
         static bool Valid(int button) => button >= 0 && button < buttonHeld.Length;

@@ -61,12 +61,7 @@ namespace UnityEngine
         public Texture GetTexture(int id) => Get<Texture>(id);
         public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
         public void SetTexture(int id, Texture value) => Set(id, value);
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public float GetFloat(int id) => Get<float>(id);
-        public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
-        public void SetFloat(int id, float value) => Set(id, value);
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
 
         /// <summary>Stand-in only: the names of the properties this material has, for printing.</summary>
         public IEnumerable<string> PropertyNames => order.Select(Shader.NameOf).ToList();
@@ -108,13 +103,10 @@ namespace UnityEngine
         // The engine keeps a CPU copy (read and written by Get/SetPixels32, ReadPixels) and uploads it on
         // Apply; the stand-in keeps both so a forgotten Apply shows, and a non-readable texture still draws.
         Color32[] cpu, gpu;
-        public TextureFormat format { get; private set; }
-        public bool isReadable => cpu != null;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain)
         {
-            this.format = format;
             Reinitialize(width, height);
         }
 
@@ -176,7 +168,6 @@ namespace UnityEngine
         internal void Load(int width, int height, Color32[] pixels, bool readable)
         {
             Reinitialize(width, height);
-            format = TextureFormat.RGBA32;
             Array.Copy(pixels, gpu, gpu.Length);
             if (readable) Array.Copy(pixels, cpu, cpu.Length); else cpu = null;
         }
@@ -199,13 +190,11 @@ namespace UnityEngine
     {
         readonly int w, h;
         Color32[] pixels;
-        public int depth { get; }
-        public RenderTextureFormat format { get; }
 
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
         {
             if (width <= 0 || height <= 0) throw new ArgumentException($"RenderTexture size {width}x{height} is not positive");
-            w = width; h = height; this.depth = depth; this.format = format;
+            w = width; h = height;
         }
 
         public override int width => w;
@@ -286,15 +275,13 @@ namespace UnityEngine
         public Rect rect { get; private set; }
         // Not packed into an atlas, so the sprite's place in its texture is its own rect.
         public Rect textureRect => rect;
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
         {
             if (!texture) throw new ArgumentNullException(nameof(texture));
             if (rect.x < 0f || rect.y < 0f || rect.xMax > texture.width || rect.yMax > texture.height)
                 throw new ArgumentException($"Sprite rect {rect} lies outside texture '{texture.name}' ({texture.width}x{texture.height})");
-            return new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit, name = texture.name };
+            return new Sprite { texture = texture, rect = rect, name = texture.name };
         }
     }
 
@@ -321,23 +308,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh;
-        [NonSerialized] bool ownsMesh;
-        /// <summary>The first get replaces the shared mesh with this filter's own copy, as materials do for renderers.</summary>
-        public Mesh mesh
-        {
-            get
-            {
-                if (!ownsMesh && sharedMesh)
-                {
-                    var copy = new Mesh { name = sharedMesh.name + " Instance" };
-                    copy.CopyFrom(sharedMesh);
-                    sharedMesh = copy;
-                }
-                ownsMesh = true;
-                return sharedMesh;
-            }
-            set { sharedMesh = value; ownsMesh = true; }
-        }
     }
 
     public class Renderer : Component
@@ -453,7 +423,6 @@ namespace UnityEngine
         /// <summary>Stand-in only: one renderer the camera would have drawn, as it was at render time.</summary>
         public sealed class DrawnRenderer
         {
-            public Renderer renderer;
             public string path;
             public Material[] materials;
             public MaterialPropertyBlock[] blocks;
@@ -500,7 +469,6 @@ namespace UnityEngine
                 Material[] mats = r.sharedMaterials.Select(m => m ? new Material(m) : null).ToArray();
                 drawn.Add(new DrawnRenderer
                 {
-                    renderer = r,
                     path = Path(r.transform),
                     materials = mats,
                     blocks = Enumerable.Range(0, mats.Length).Select(r.PropertyBlock).ToArray(),

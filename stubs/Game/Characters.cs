@@ -245,11 +245,11 @@ public class VisEquipment : MonoBehaviour
         if (rightBack != m_currentRightBackItemHash) { m_rightBackItemInstance = Attach(m_rightBackItemInstance, rightBack, m_backRight); m_currentRightBackItemHash = rightBack; }
         if (leftBack != m_currentLeftBackItemHash) { m_leftBackItemInstance = Attach(m_leftBackItemInstance, leftBack, m_backLeft); m_currentLeftBackItemHash = leftBack; }
         if (helmet != m_currentHelmetItemHash) { m_helmetItemInstance = Attach(m_helmetItemInstance, helmet, m_helmet); m_currentHelmetItemHash = helmet; }
-        if (chest != m_currentChestItemHash) { m_chestItemInstances = AttachArmor(m_chestItemInstances, chest); m_currentChestItemHash = chest; SetBodyTexture(s_chestTex, chest); }
-        if (legs != m_currentLegItemHash) { m_legItemInstances = AttachArmor(m_legItemInstances, legs); m_currentLegItemHash = legs; SetBodyTexture(s_legsTex, legs); }
-        if (shoulder != m_currentShoulderItemHash) { m_shoulderItemInstances = AttachArmor(m_shoulderItemInstances, shoulder); m_currentShoulderItemHash = shoulder; }
-        if (utility != m_currentUtilityItemHash) { m_utilityItemInstances = AttachArmor(m_utilityItemInstances, utility); m_currentUtilityItemHash = utility; }
-        if (trinket != m_currentTrinketItemHash) { m_trinketItemInstances = AttachArmor(m_trinketItemInstances, trinket); m_currentTrinketItemHash = trinket; }
+        if (chest != m_currentChestItemHash) { m_chestItemInstances = ReplaceArmor(m_chestItemInstances, chest); m_currentChestItemHash = chest; SetBodyTexture(s_chestTex, chest); }
+        if (legs != m_currentLegItemHash) { m_legItemInstances = ReplaceArmor(m_legItemInstances, legs); m_currentLegItemHash = legs; SetBodyTexture(s_legsTex, legs); }
+        if (shoulder != m_currentShoulderItemHash) { m_shoulderItemInstances = ReplaceArmor(m_shoulderItemInstances, shoulder); m_currentShoulderItemHash = shoulder; }
+        if (utility != m_currentUtilityItemHash) { m_utilityItemInstances = ReplaceArmor(m_utilityItemInstances, utility); m_currentUtilityItemHash = utility; }
+        if (trinket != m_currentTrinketItemHash) { m_trinketItemInstances = ReplaceArmor(m_trinketItemInstances, trinket); m_currentTrinketItemHash = trinket; }
     }
 
     /// <summary>Replaces what a mount holds with the prefab's "attach" model.</summary>
@@ -265,7 +265,7 @@ public class VisEquipment : MonoBehaviour
         return instance;
     }
 
-    List<GameObject> AttachArmor(List<GameObject> old, int hash)
+    List<GameObject> ReplaceArmor(List<GameObject> old, int hash)
     {
         if (old != null) foreach (GameObject obj in old) if (obj) Destroy(obj);
         return hash == 0 ? null : AttachArmor(hash, 0, 0);

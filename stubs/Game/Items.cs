@@ -169,12 +169,11 @@ public class ItemDrop : MonoBehaviour
 
 public class Inventory
 {
-    readonly string m_name;
     readonly int m_width, m_height;
     readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
     public Action m_onChanged;
 
-    public Inventory(string name, int width, int height) { m_name = name; m_width = width; m_height = height; }
+    public Inventory(string name, int width, int height) { m_width = width; m_height = height; }
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public ItemDrop.ItemData GetItemAt(int x, int y) => m_inventory.FirstOrDefault(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
     public int CountItems(string name) => m_inventory.Where(i => i.m_shared.m_name == name).Sum(i => i.m_stack);
@@ -253,7 +252,6 @@ public class Inventory
         Changed(false, true);
         return true;
     }
-    public bool RemoveItem(ItemDrop.ItemData item) => RemoveItem(item, item.m_stack);
 
     /// <summary>Tells listeners the contents changed.</summary>
     public void Changed(bool moved, bool contents) => m_onChanged?.Invoke();
@@ -336,8 +334,6 @@ public class Recipe : ScriptableObject
 
 public class Piece : MonoBehaviour
 {
-    public string m_name = "";
-
     [Serializable]
     public class Requirement
     {

@@ -94,7 +94,6 @@ public class InventoryGui : MonoBehaviour
     bool m_visible;
     void Awake() => instance = this;
     public static bool IsVisible() => instance && instance.m_visible;
-    public void Show() => m_visible = true;
     public void Hide() => m_visible = false;
 
     void Update()
@@ -158,9 +157,7 @@ public class GameCamera : MonoBehaviour
 /// <summary>A flying projectile; Setup gives it its owner, velocity, the weapon and the ammunition.</summary>
 public class Projectile : MonoBehaviour
 {
-    Character m_owner;
     Vector3 m_vel;
-    ItemDrop.ItemData m_weapon, m_ammo;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     void Awake() { }
@@ -168,7 +165,7 @@ public class Projectile : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Setup(Character owner, Vector3 velocity, float hitNoise, float damage, ItemDrop.ItemData item, ItemDrop.ItemData ammo)
     {
-        m_owner = owner; m_vel = velocity; m_weapon = item; m_ammo = ammo;
+        m_vel = velocity;
     }
 
     void Update() => transform.position += m_vel * Time.unscaledDeltaTime;
