@@ -102,7 +102,7 @@ public sealed class World
         // A real texture: grey with a darker stripe, so a tint's contrast shows.
         var texture = new Texture2D(8, 8, TextureFormat.RGBA32, false) { name = name };
         var pixels = new Color32[64];
-        for (int i = 0; i < pixels.Length; i++) pixels[i] = new Color(level * (i % 8 == 0 ? 0.5f : 1f), level * (i % 8 == 0 ? 0.5f : 1f), level * (i % 8 == 0 ? 0.5f : 1f), 1f);
+        for (int i = 0; i < pixels.Length; i++) { float l = level * (i % 8 == 0 ? 0.5f : 1f); pixels[i] = new Color(l, l, l, 1f); }
         texture.SetPixels32(pixels);
         texture.Apply();
         return texture;
@@ -272,6 +272,9 @@ public sealed class World
         Console.WriteLine("[host] relogged");
     }
 
+    /// <summary>The player's saved key/value data, where the plug-in keeps favourites, backups and arrow colours.</summary>
+    public Dictionary<string, string> PlayerData => (Dictionary<string, string>)typeof(Player).GetField("m_customData", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(Player)!;
+
     public bool WindowOpen => GUI.drawn.Any(d => d.kind == "window" && d.text == DyeYourGearPlugin.PluginName);
 
     public void Show()
@@ -283,8 +286,7 @@ public sealed class World
         foreach (var item in Player.GetInventory().GetAllItems().OrderBy(i => i.m_gridPos.y).ThenBy(i => i.m_gridPos.x))
             Console.WriteLine($"  {item.m_gridPos} {item.m_shared.m_name} ({(item.m_dropPrefab ? item.m_dropPrefab.name : "-")}) x{item.m_stack}{(item.m_equipped ? " equipped" : "")}{(item.m_customData.TryGetValue("DyeYourGear.Color", out var dye) ? " dye=" + dye : "")}");
         Console.WriteLine("player data:");
-        var data = (Dictionary<string, string>)typeof(Player).GetField("m_customData", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(Player)!;
-        foreach (var pair in data.Where(p => p.Key.StartsWith("DyeYourGear.")).OrderBy(p => p.Key, StringComparer.Ordinal)) Console.WriteLine($"  {pair.Key} = {pair.Value}");
+        foreach (var pair in PlayerData.Where(p => p.Key.StartsWith("DyeYourGear.")).OrderBy(p => p.Key, StringComparer.Ordinal)) Console.WriteLine($"  {pair.Key} = {pair.Value}");
         Console.WriteLine("zdo:");
         foreach (var pair in Player.GetComponent<ZNetView>().GetZDO().GetInts().Where(p => p.Key.StartsWith("DYG."))) Console.WriteLine($"  {pair.Key} = 0x{pair.Value:X8}");
         foreach (var who in new[] { Player, Peer }) Tints(who == Player ? "player" : "peer", who.gameObject);

@@ -16,7 +16,6 @@ public class ArrowTests
         return item;
     }
     static List<ItemDrop.ItemData> Held(Host host, string name) => host.Player.GetInventory().GetAllItems().Where(i => i.m_shared.m_name == name).ToList();
-    static Dictionary<string, string> Prefs(Host host) => Host.Field<Dictionary<string, string>>(host.Player, "m_customData");
 
     [Fact]
     public void DyedArrowsKeepTheirColourInStacksFlightAndDrops()
@@ -24,7 +23,7 @@ public class ArrowTests
         using var host = new Host();
         // 20 + 90 wood arrows make a full stack and one of 10; dyeing one (cell 5 of the list) dyes both.
         host.Run("wait 1", "craft Dye Bottle", "give ArrowWood 90", "use Dye Bottle", "wait 0.3", "click 417 427", "click 1150 392", "click 817 760", "key Escape");
-        Assert.Equal("FF1C1C", Prefs(host)["DyeYourGear.ArrowType.ArrowWood"]);
+        Assert.Equal("FF1C1C", host.World.PlayerData["DyeYourGear.ArrowType.ArrowWood"]);
         host.Run("give ArrowWood 5");
         Assert.Equal(new[] { (100, "FF1C1C"), (15, "FF1C1C") }, Held(host, "Wood arrow").Select(i => (i.m_stack, i.m_customData[Dye])));
         Assert.False(host.Item("ArrowFire").m_customData.ContainsKey(Dye));
@@ -43,7 +42,7 @@ public class ArrowTests
 
         // Removing the dye (the list is now helmet … shield, fire arrows, wood arrows) stores "default".
         host.Run("use Dye Bottle", "wait 0.3", "click 521 427", "click 1005 760", "key Escape", "give ArrowWood 5");
-        Assert.Equal("default", Prefs(host)["DyeYourGear.ArrowType.ArrowWood"]);
+        Assert.Equal("default", host.World.PlayerData["DyeYourGear.ArrowType.ArrowWood"]);
         Assert.Equal(new[] { (20, false) }, Held(host, "Wood arrow").Select(i => (i.m_stack, i.m_customData.ContainsKey(Dye))));
         host.Run("shoot ArrowWood");
         Assert.Equal(0, host.World.RemoteShot.GetComponent<ZNetView>().GetZDO().GetInt("DYG.ProjectileColour"));
@@ -81,7 +80,7 @@ public class ArrowTests
     public void FailedPickupLeavesTheArrowsColourAsItWas()
     {
         using var host = new Host();
-        Prefs(host)["DyeYourGear.ArrowType.ArrowWood"] = "FF0000";
+        host.World.PlayerData["DyeYourGear.ArrowType.ArrowWood"] = "FF0000";
         while (host.World.Give("HelmetLeather", 1)) { }
         foreach (var before in new[] { "0000FF", null })
         {

@@ -8,8 +8,6 @@ namespace DyeYourGear.Tests;
 public class FavouritesTests
 {
     const string Dye = "DyeYourGear.Color", Fav = "DyeYourGear.Favourite.";
-    static Dictionary<string, string> Data(Host host) => Host.Field<Dictionary<string, string>>(host.Player, "m_customData");
-    static bool Drawn(string text) => GUI.drawn.Any(d => d.text == text);
 
     [Fact]
     public void FavouritesWorkByControllerAndMouseAndSurviveRelog()
@@ -22,26 +20,26 @@ public class FavouritesTests
         Assert.Contains("[message] Colour saved to favourite 1.", said);
         Assert.Contains("[message] Colour saved to favourite 6.", said);
         Assert.Contains("[message] Favourite 6 removed.", said);
-        Assert.False(Data(host).ContainsKey(Fav + 5));
+        Assert.False(host.World.PlayerData.ContainsKey(Fav + 5));
         var helmet = host.Item("Leather helmet");
         // A only previewed slot 1 and left the mode: the next A applies it.
         Assert.False(helmet.m_customData.ContainsKey(Dye));
         host.Run("button JoyButtonA");
-        Assert.Equal(Data(host)[Fav + 0], helmet.m_customData[Dye]);
+        Assert.Equal(host.World.PlayerData[Fav + 0], helmet.m_customData[Dye]);
         host.Run("button JoyButtonY", "button JoyButtonB");
         Assert.True(host.World.WindowOpen);
-        Assert.True(Drawn("Y · Favourite colours"));
+        Assert.True(Host.Drawn("Y · Favourite colours"));
 
         // Slot 1 is kept through relog, so the first empty slot, 2, is selected on opening.
         said = host.Run("key Escape", "relog", "use Dye Bottle", "wait 0.3", "click 820 392", "click 860 900");
         Assert.Contains("[message] Colour saved to favourite 2.", said);
-        Assert.True(Data(host).ContainsKey(Fav + 0));
+        Assert.True(host.World.PlayerData.ContainsKey(Fav + 0));
         // A click on a filled swatch previews it; Apply then stores it.
         host.Run("click 990 392", "click 861 853", "click 817 760");
         helmet = host.Item("Leather helmet");
-        Assert.Equal(Data(host)[Fav + 1], helmet.m_customData[Dye]);
+        Assert.Equal(host.World.PlayerData[Fav + 1], helmet.m_customData[Dye]);
         Assert.Contains("[message] Favourite 2 removed.", host.Run("click 1126 900"));
-        Assert.False(Data(host).ContainsKey(Fav + 1));
+        Assert.False(host.World.PlayerData.ContainsKey(Fav + 1));
         // On an empty slot the button is disabled.
         Assert.DoesNotContain("removed", host.Run("click 1126 900"));
     }
@@ -51,7 +49,7 @@ public class FavouritesTests
     {
         using var host = new Host();
         host.Run("wait 1", "craft Dye Bottle", "use Dye Bottle", "wait 0.3");
-        var data = Data(host);
+        var data = host.World.PlayerData;
         void DyeWoodArrows()
         {
             host.Run("click 417 427", "click 1160 392", "key Return");
@@ -69,7 +67,7 @@ public class FavouritesTests
         AssertReset(host.Run("key R"));
         DyeWoodArrows();
         AssertReset(host.Run("hold JoyLBumper", "button JoyButtonY", "release JoyLBumper"));
-        Assert.True(Drawn("Y · Favourite colours"));
+        Assert.True(Host.Drawn("Y · Favourite colours"));
         DyeWoodArrows();
         AssertReset(host.Run("click 487 687"));
         // In favourites mode LB+Y saves instead.
@@ -81,7 +79,7 @@ public class FavouritesTests
         // With no gear held: the stored preference is reset by the button, and Y saves no favourite.
         host.Run("key Escape", "drop Leather helmet", "drop Leather tunic", "drop Deer hide cape", "drop Iron sword", "drop Wood shield",
             "drop Fire arrow", "drop Wood arrow", "use Dye Bottle", "wait 0.3");
-        Assert.True(Drawn("No dyeable gear in your inventory."));
+        Assert.True(Host.Drawn("No dyeable gear in your inventory."));
         Assert.NotEqual("default", data["DyeYourGear.ArrowType.ArrowWood"]);
         said = host.Run("button JoyButtonY", "button JoyButtonY", "click 540 317");
         Assert.Contains("[message] All arrow colours restored to default.", said);
@@ -94,7 +92,7 @@ public class FavouritesTests
     {
         using var host = new Host();
         var player = host.Player;
-        var data = Data(host);
+        var data = host.World.PlayerData;
         // Wrong length or not hex reads as empty.
         data[Fav + 0] = "00FF00"; data[Fav + 1] = "FF800"; data[Fav + 2] = "GG0000"; data[Fav + 3] = "FF80000";
         for (int slot = 1; slot < 4; slot++) Assert.False(DyeFavourites.TryGet(player, slot, out _));

@@ -1,7 +1,9 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using DyeYourGear.Example;
+using UnityEngine;
 using Xunit;
 
 // The engine, the game and Harmony's patches are process-wide, so tests run one at a time.
@@ -34,6 +36,7 @@ public sealed class Host : IDisposable
 
     public string Output => output.ToString();
     public ItemDrop.ItemData Item(string name) => World.Find(name) ?? throw new InvalidOperationException("no " + name);
+    public static bool Drawn(string text) => GUI.drawn.Any(d => d.text == text);
     public static T Field<T>(object target, string name) => (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)!.GetValue(target)!;
 
     public void Dispose()

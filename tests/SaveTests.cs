@@ -11,7 +11,6 @@ namespace DyeYourGear.Tests;
 public class SaveTests
 {
     const string Dye = "DyeYourGear.Color";
-    static Dictionary<string, string> Data(Player player) => Host.Field<Dictionary<string, string>>(player, "m_customData");
 
     [Fact]
     public void RelogKeepsDyesFavouritesArrowPreferencesAndBacksUpExactlyTheDyedItems()
@@ -21,10 +20,10 @@ public class SaveTests
         host.Run("wait 1", "equip Leather tunic", "craft Dye Bottle", "use Dye Bottle", "wait 0.3", "key DownArrow", "key RightArrow", "click 1160 392", "click 815 760", "click 860 900", "key Escape");
         string arrows = host.Item("Wood arrow").m_customData[Dye];
         DyeData.Set(host.Item("Leather tunic"), new Color(0f, 0f, 1f));
-        Data(host.Player)["DyeYourGear.Item.7:3:Gone"] = "123456";
+        host.World.PlayerData["DyeYourGear.Item.7:3:Gone"] = "123456";
         host.Run("relog", "frame");
 
-        var data = Data(host.Player);
+        var data = host.World.PlayerData;
         Assert.Equal(new[] { "DyeYourGear.Item.1:0:ArmorLeatherChest", "DyeYourGear.Item.5:0:ArrowWood" },
             data.Keys.Where(k => k.StartsWith("DyeYourGear.Item.")).OrderBy(k => k, StringComparer.Ordinal));
         Assert.Equal(arrows, data["DyeYourGear.ArrowType.ArrowWood"]);

@@ -12,7 +12,6 @@ public class WindowTests
     static DyeYourGearPlugin P => DyeYourGearPlugin.Instance!;
     static T F<T>(string name) => Host.Field<T>(P, name);
     static int Sel => F<int>("selected");
-    static bool Drawn(string text) => GUI.drawn.Any(d => d.text == text);
 
     static Host Opened()
     {
@@ -42,12 +41,12 @@ public class WindowTests
         Assert.True(host.World.WindowOpen);
         Assert.False(InventoryGui.IsVisible());
         Assert.False(bottle.m_equipped);
-        Assert.True(Drawn("Leather helmet"));
+        Assert.True(Host.Drawn("Leather helmet"));
         // With no gear left it says so.
         host.Run("key Escape");
         foreach (var item in host.Player.GetInventory().GetAllItems().Where(DyeYourGearPlugin.IsDyeable).ToList()) host.Player.GetInventory().RemoveItem(item, item.m_stack);
         host.Run("use Dye Bottle", "frame");
-        Assert.True(Drawn("No dyeable gear in your inventory."));
+        Assert.True(Host.Drawn("No dyeable gear in your inventory."));
     }
 
     [Fact]
@@ -89,13 +88,13 @@ public class WindowTests
         float V() => F<float>("value");
         host.Run("key Equals");
         Assert.Equal(1f, V());
-        Assert.True(Drawn("Original appearance"));
+        Assert.True(Host.Drawn("Original appearance"));
         host.Run("mouse down 1080 392");
         Assert.Equal((0f, 0.5f), (F<float>("hue"), F<float>("saturation")));
         host.Run("mouse drag 990 212", "mouse up 990 212", "mouse drag 1080 392");
         Assert.Equal(0.25f, F<float>("hue"), 3);
         Assert.Equal(1f, F<float>("saturation"), 3);
-        Assert.True(Drawn("Unsaved colour preview"));
+        Assert.True(Host.Drawn("Unsaved colour preview"));
         host.Run("click 900 613", "key Minus");
         Assert.Equal(0f, V());
         var steps = new (string, float)[] { ("button JoyRBumper", 0.08f), ("key KeypadPlus", 0.16f), ("key Equals", 0.24f), ("key KeypadMinus", 0.16f), ("button JoyLBumper", 0.08f), ("click 1035 613", 0.5f) };

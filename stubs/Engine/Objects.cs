@@ -84,6 +84,8 @@ namespace UnityEngine
         }
 
         public bool activeSelf => active;
+        // Sets the flag without waking anything, for the copier while it builds a tree.
+        internal void SetActiveSilently(bool value) => active = value;
         public bool activeInHierarchy => active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value)
         {
@@ -262,14 +264,12 @@ namespace UnityEngine
         internal static void CopyFields(object from, object to, Dictionary<Object, Object> map)
         {
             for (Type t = from.GetType(); t != null && t != typeof(Component) && t != typeof(Object); t = t.BaseType)
+            {
+                // Engine types keep their native state; script fields are copied when public.
+                bool engine = t.Namespace == "UnityEngine";
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                {
-                    if (f.IsNotSerialized || f.IsInitOnly) continue;
-                    // Engine types keep their native state; script fields are copied when public.
-                    bool engine = t.Namespace == "UnityEngine";
-                    if (!engine && !f.IsPublic) continue;
-                    f.SetValue(to, Value(f.GetValue(from), map, true));
-                }
+                    if (!f.IsNotSerialized && !f.IsInitOnly && (engine || f.IsPublic)) f.SetValue(to, Value(f.GetValue(from), map, true));
+            }
         }
 
         static object Value(object value, Dictionary<Object, Object> map, bool nest)
@@ -287,9 +287,6 @@ namespace UnityEngine
                 return typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(value, null);
             return value;
         }
-
-        static void SetActiveSilently(this GameObject go, bool value) =>
-            typeof(GameObject).GetField("active", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(go, value);
     }
 
     /// <summary>

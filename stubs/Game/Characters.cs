@@ -60,9 +60,7 @@ public class Humanoid : Character
                 // Taking a hand item out puts the sheathed ones away for good.
                 Unequip(ref m_hiddenRightItem); Unequip(ref m_hiddenLeftItem);
                 bool left = item.m_shared.m_itemType is ItemDrop.ItemData.ItemType.Shield or ItemDrop.ItemData.ItemType.Bow or ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft;
-                bool twoHanded = item.m_shared.m_itemType is ItemDrop.ItemData.ItemType.Bow or ItemDrop.ItemData.ItemType.TwoHandedWeapon
-                    or ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft or ItemDrop.ItemData.ItemType.Attach_Atgeir;
-                if (twoHanded || IsTwoHanded(left ? m_rightItem : m_leftItem)) { Unequip(ref m_rightItem); Unequip(ref m_leftItem); }
+                if (IsTwoHanded(item) || IsTwoHanded(left ? m_rightItem : m_leftItem)) { Unequip(ref m_rightItem); Unequip(ref m_leftItem); }
                 if (left) Swap(ref m_leftItem, item); else Swap(ref m_rightItem, item);
                 break;
         }

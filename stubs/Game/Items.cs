@@ -157,10 +157,10 @@ public class ItemDrop : MonoBehaviour
         {
             ItemData item = other.m_itemData;
             if (other == this || item.m_shared.m_name != m_itemData.m_shared.m_name || item.m_quality != m_itemData.m_quality) continue;
-            int room = other.m_itemData.m_shared.m_maxStackSize - other.m_itemData.m_stack;
+            int room = item.m_shared.m_maxStackSize - item.m_stack;
             if (room <= 0) continue;
             int moved = Math.Min(room, m_itemData.m_stack);
-            other.m_itemData.m_stack += moved;
+            item.m_stack += moved;
             m_itemData.m_stack -= moved;
             if (m_itemData.m_stack == 0) { Destroy(gameObject); return; }
         }

@@ -154,7 +154,7 @@ public class GameCamera : MonoBehaviour
     }
 }
 
-/// <summary>A flying projectile; Setup gives it its owner, velocity, the weapon and the ammunition.</summary>
+/// <summary>A flying projectile; Setup gives it its velocity.</summary>
 public class Projectile : MonoBehaviour
 {
     Vector3 m_vel;
