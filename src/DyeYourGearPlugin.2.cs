@@ -289,6 +289,8 @@ internal static class DyeVisuals
     internal static void DisposeTextures()
     {
         AttachmentDyeMaterials.Clear();
+        // Bodies get their armour's own textures back, as the attached pieces do above.
+        foreach (var equipment in Last.Keys) if (equipment) { if (ChestTexture != null) ApplyBody(equipment, Value(ChestHash, equipment), (int)ChestTexture.GetValue(null), 0); if (LegTexture != null) ApplyBody(equipment, Value(LegHash, equipment), (int)LegTexture.GetValue(null), 0); }
         foreach (var value in Textures.Values) if (value) UnityEngine.Object.Destroy(value);
         foreach (var value in PreviewTextures.Values) if (value.Texture) UnityEngine.Object.Destroy(value.Texture);
         // Last is cleared as well, so the next Update reapplies everything instead of pointing at

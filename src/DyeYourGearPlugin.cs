@@ -451,7 +451,7 @@ public sealed class DyeYourGearPlugin : BaseUnityPlugin
 
     private void RemoveFavourite()
     {
-        if (!Player.m_localPlayer) return;
+        if (!Player.m_localPlayer || !DyeFavourites.TryGet(Player.m_localPlayer, selectedFavourite, out Color _)) return;
         DyeFavourites.Remove(Player.m_localPlayer, selectedFavourite);
         Player.m_localPlayer.Message(MessageHud.MessageType.Center, "Favourite " + (selectedFavourite + 1) + " removed.");
     }
@@ -530,7 +530,7 @@ public sealed class DyeYourGearPlugin : BaseUnityPlugin
 
     private void RemoveDye()
     {
-        if (selected < 0 || selected >= gear.Count) return;
+        if (selected < 0 || selected >= gear.Count || !DyeData.TryGet(gear[selected], out Color _)) return;
         // Removing the custom-data key is what makes DyeData.TryGet report the item as undyed.
         gear[selected].m_customData.Remove(ColorKey);
         if (IsArrow(gear[selected])) ArrowColourPreferences.Set(Player.m_localPlayer, gear[selected], true);

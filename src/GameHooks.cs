@@ -50,6 +50,15 @@ static class SaveDyePersistencePatch {
   static void Prefix(Player __instance) => DyePersistence.Snapshot(__instance);
 }
 
+/// <summary>
+/// Backups follow the inventory when an item leaves it, so a later item in the same cell does not
+/// take the colour of the one that left.
+/// </summary>
+[HarmonyPatch(typeof(Inventory), "RemoveItem", typeof(ItemDrop.ItemData), typeof(int))]
+static class RemoveDyePersistencePatch {
+  static void Postfix(Inventory __instance) { if (Player.m_localPlayer && __instance == Player.m_localPlayer.GetInventory()) DyePersistence.Snapshot(Player.m_localPlayer); }
+}
+
 [HarmonyPatch(typeof(Player), "Load")]
 static class LoadDyePersistencePatch {
   static void Postfix(Player __instance) {

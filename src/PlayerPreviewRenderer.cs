@@ -42,6 +42,8 @@ internal sealed class PlayerPreviewRenderer {
         && type != ItemDrop.ItemData.ItemType.Trinket;
   }
   void ClearWeapon() {
+    // The dye code reads renderer.materials, which instances the copies; those instances go too.
+    if (weaponVisual) foreach (var renderer in weaponVisual.GetComponentsInChildren<Renderer>(true)) weaponMaterials.AddRange(renderer.sharedMaterials);
     if (weaponVisual) { weaponVisual.SetActive(false); UnityEngine.Object.Destroy(weaponVisual); }
     foreach (var material in weaponMaterials) {
       if (material) { AttachmentDyeMaterials.Forget(material); UnityEngine.Object.Destroy(material); }
@@ -72,7 +74,7 @@ internal sealed class PlayerPreviewRenderer {
       var materials = meshOwner.sharedMaterials;
       for (int i = 0; i < materials.Length; i++) if (materials[i]) {
         // Each shared material is copied so dyeing the preview never tints the live item; the copy
-        // and its starting colour are recorded at the same index for ClearWeapon and the dye code.
+        // and its starting colour are recorded at the same index for ClearWeapon.
         materials[i] = new Material(materials[i]);
         weaponMaterials.Add(materials[i]);
         weaponColours.Add(materials[i].HasProperty("_Color") ? materials[i].color : Color.white);

@@ -40,8 +40,8 @@ public class FavouritesTests
         Assert.Equal(host.World.PlayerData[Fav + 1], helmet.m_customData[Dye]);
         Assert.Contains("[message] Favourite 2 removed.", host.Run("click 1126 900"));
         Assert.False(host.World.PlayerData.ContainsKey(Fav + 1));
-        // On an empty slot the button is disabled.
-        Assert.DoesNotContain("removed", host.Run("click 1126 900"));
+        // On an empty slot the button is disabled and X removes nothing.
+        Assert.DoesNotContain("removed", host.Run("click 1126 900", "button JoyButtonY", "button JoyButtonX"));
     }
 
     [Fact]

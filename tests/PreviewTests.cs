@@ -45,7 +45,9 @@ public class PreviewTests
         Assert.Equal(0.475f * 1.12f, camera.orthographicSize, 3);
         Near(new Vector3(0f, 1000.22f, 4f), camera.transform.position);
         // The fire arrow has no model: its projectile's.
+        var drew = Host.Field<GameObject>(preview, "weaponVisual").GetComponentInChildren<Renderer>(true).sharedMaterial;
         host.Run("click 521 427", "mouse down 1400 500");
+        Assert.False(drew);
         Assert.Equal(new[] { "DYG_StandaloneItemPreview/projectile_arrow/model" }, Paths());
         // A drag turns 0.65 degrees a pixel; within 0.08 s only a turn redraws.
         var last = Camera.lastDrawn; host.Run("mouse drag 1500 500");

@@ -39,6 +39,9 @@ public class SaveTests
         host.Run("equip Iron sword");
         Assert.Equal("0000FF", host.Item("Leather tunic").m_customData[Dye]);
         Assert.Equal("FF0000", host.Item("Wood arrow").m_customData[Dye]);
+        // A dyed item that leaves takes its backup along: a tunic given into its cell stays undyed.
+        host.Run("drop Leather tunic", "give ArmorLeatherChest", "equip Leather tunic");
+        Assert.False(host.Item("Leather tunic").m_customData.ContainsKey(Dye));
     }
 
     [Fact]

@@ -130,6 +130,7 @@ public class WindowTests
         Assert.Contains("DYG.Helmet = 0x01FF0000", host.Run("equip Leather helmet", "show"));
         host.Run("use Dye Bottle", "key S", "click 1000 760");
         Assert.Contains(GUI.drawn, d => d.text == "Remove applied dye" && !d.enabled);
+        host.Run("key Delete", "button JoyButtonX");
         Assert.DoesNotContain("Dye removed", host.Output);
         string output = host.Run("key W", "key Delete", "key D", "button JoyButtonX", "key D", "key D", "click 1000 760", "show");
         foreach (var name in new[] { "Leather helmet", "Leather tunic", "Iron sword" }) Assert.Contains($"[message] Dye removed from {name}.", output);
