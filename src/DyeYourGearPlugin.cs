@@ -141,7 +141,9 @@ public sealed class DyeYourGearPlugin : BaseUnityPlugin
         // The window closes if the local player disappears, for example on logout.
         if (!Player.m_localPlayer) { Close(); return; }
         UpdateCursorDevice();
-        if (Input.GetKeyDown(KeyCode.Escape) || ZInput.GetButtonDown("JoyMenu") || Menu.IsVisible()) { Close(); return; }
+        // The inventory coming back over the window closes it too: items could leave the inventory
+        // while the gear list still holds them.
+        if (Input.GetKeyDown(KeyCode.Escape) || ZInput.GetButtonDown("JoyMenu") || Menu.IsVisible() || InventoryGui.IsVisible()) { Close(); return; }
         // B backs out one level at a time: leave favourites, else discard an unsaved preview, else
         // close. The button state is reset so the game does not also react to it.
         if (ZInput.GetButtonDown("JoyButtonB"))

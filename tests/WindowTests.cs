@@ -162,7 +162,7 @@ public class WindowTests
         Assert.False(F<bool>("previewDirty"));
         host.Run("click 1190 760");
         Assert.False(P.IsOpen);
-        foreach (var closer in new[] { "key Escape", "button JoyMenu", "menu", "hit" })
+        foreach (var closer in new[] { "key Escape", "button JoyMenu", "menu", "hit", "key Tab" })
         {
             host.Run("use Dye Bottle", "frame");
             Assert.True(P.IsOpen);
