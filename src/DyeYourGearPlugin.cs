@@ -169,7 +169,7 @@ public sealed class DyeYourGearPlugin : BaseUnityPlugin
         {
             ZInput.ResetButtonStatus("JoyButtonY");
             if (favouritesMode) SaveFavourite();
-            else favouritesMode = true;
+            else if (gear.Count > 0) favouritesMode = true;
         }
         if (gear.Count == 0) return;
 
@@ -241,9 +241,9 @@ public sealed class DyeYourGearPlugin : BaseUnityPlugin
 
     private void UpdateCursorDevice()
     {
-        // Decides which hints and cursor to show. When controller and keyboard/mouse input occur
-        // in the same frame, controller wins. The mouse must move more than 2 pixels (sqrMagnitude
-        // 4) to count.
+        // Decides which hints and cursor to show; favourites mode, which only the controller hints
+        // show, ends with them. When controller and keyboard/mouse input occur in the same frame,
+        // controller wins. The mouse must move more than 2 pixels (sqrMagnitude 4) to count.
         bool controller = Mathf.Abs(ZInput.GetJoyLeftStickX()) > 0.3f || Mathf.Abs(ZInput.GetJoyLeftStickY()) > 0.3f ||
             Mathf.Abs(ZInput.GetJoyRightStickX()) > 0.3f || Mathf.Abs(ZInput.GetJoyRightStickY()) > 0.3f ||
             ZInput.GetJoyLTrigger() > 0.08f || ZInput.GetJoyRTrigger() > 0.08f;
@@ -257,7 +257,7 @@ public sealed class DyeYourGearPlugin : BaseUnityPlugin
             KeyCode.Minus, KeyCode.KeypadPlus, KeyCode.KeypadMinus };
         foreach (KeyCode key in keys) keyboardOrMouse |= Input.GetKeyDown(key);
         if (controller) controllerCursor = true;
-        else if (keyboardOrMouse) controllerCursor = false;
+        else if (keyboardOrMouse) { controllerCursor = false; favouritesMode = false; }
         lastCursorPosition = mouse;
     }
 

@@ -14,9 +14,10 @@ public class FavouritesTests
     {
         using var host = new Host();
         host.Run("wait 1", "craft Dye Bottle", "use Dye Bottle", "wait 0.3", "click 1160 392");
-        // Y enters, Y saves to the first empty slot, the D-pad wraps 1 -> 6 -> 1, X clears; the wheel then turns white.
+        // Y enters, Y saves to the first empty slot, the D-pad wraps 1 -> 6 -> 1, X clears; the wheel turns white, which
+        // leaves favourites mode, so Y enters it again.
         string said = host.Run("button JoyButtonY", "button JoyButtonY", "button JoyDPadLeft", "button JoyButtonY", "button JoyButtonX",
-            "button JoyDPadRight", "click 990 392", "button JoyButtonA");
+            "click 990 392", "button JoyButtonY", "button JoyDPadRight", "button JoyButtonA");
         Assert.Contains("[message] Colour saved to favourite 1.", said);
         Assert.Contains("[message] Colour saved to favourite 6.", said);
         Assert.Contains("[message] Favourite 6 removed.", said);
@@ -29,6 +30,8 @@ public class FavouritesTests
         host.Run("button JoyButtonY", "button JoyButtonB");
         Assert.True(host.World.WindowOpen);
         Assert.True(Host.Drawn("Y · Favourite colours"));
+        // Taking up the mouse leaves favourites mode with the controller hints, so Enter applies again.
+        Assert.Contains("[message] Colour applied", host.Run("button JoyButtonY", "click 990 302", "key Return"));
 
         // Slot 1 is kept through relog, so the first empty slot, 2, is selected on opening.
         said = host.Run("key Escape", "relog", "use Dye Bottle", "wait 0.3", "click 820 392", "click 860 900");
@@ -76,15 +79,16 @@ public class FavouritesTests
         Assert.Contains("Colour saved to favourite 1.", said);
         Assert.DoesNotContain("restored", said);
 
-        // With no gear held: the stored preference is reset by the button, and Y saves no favourite.
+        // With no gear held: Y opens no favourites and saves none, so LB+Y and the button reset the stored preference.
         host.Run("key Escape", "drop Leather helmet", "drop Leather tunic", "drop Deer hide cape", "drop Iron sword", "drop Wood shield",
             "drop Fire arrow", "drop Wood arrow", "use Dye Bottle", "wait 0.3");
         Assert.True(Host.Drawn("No dyeable gear in your inventory."));
         Assert.NotEqual("default", data["DyeYourGear.ArrowType.ArrowWood"]);
-        said = host.Run("button JoyButtonY", "button JoyButtonY", "click 540 317");
+        said = host.Run("button JoyButtonY", "button JoyButtonY", "hold JoyLBumper", "button JoyButtonY", "release JoyLBumper");
         Assert.Contains("[message] All arrow colours restored to default.", said);
         Assert.DoesNotContain("favourite", said);
         Assert.Equal("default", data["DyeYourGear.ArrowType.ArrowWood"]);
+        Assert.Contains("[message] All arrow colours restored to default.", host.Run("click 540 317"));
     }
 
     [Fact]

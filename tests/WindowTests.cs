@@ -149,7 +149,7 @@ public class WindowTests
         Assert.Equal((false, CursorLockMode.Locked), (Cursor.visible, Cursor.lockState));
         host.Run("use Dye Bottle", "wait 0.3", "button JoyButtonY");
         Assert.True(F<bool>("favouritesMode"));
-        host.Run("key Minus", "button JoyButtonB");
+        host.Run("button JoyLBumper", "button JoyButtonB");
         Assert.True(P.IsOpen && F<bool>("previewDirty"));
         Assert.False(F<bool>("favouritesMode"));
         host.Run("button JoyButtonB");
