@@ -152,7 +152,7 @@ internal sealed class PlayerPreviewRenderer {
       RenderSettings.fog = false;
       if (weaponVisual) {
         weaponVisual.transform.position = focus;
-        weaponVisual.transform.rotation = Quaternion.Euler(0f, previewYaw, 0f);
+        weaponVisual.transform.rotation = Quaternion.Euler(0f, -previewYaw, 0f);
         DyeVisuals.ApplyObject(weaponVisual, packed, true);
         foreach (var transform in weaponVisual.GetComponentsInChildren<Transform>(true)) transform.gameObject.layer = PreviewLayer;
         weaponVisual.SetActive(true);

@@ -31,6 +31,12 @@ public class PreviewTests
         Assert.StartsWith("DYG_Preview", Tex(Camera.lastDrawn[2].materials[0]));
         Assert.StartsWith("DYG_Preview", Tex(Camera.lastDrawn[0].materials[0], "_ChestTex"));
         Assert.Equal("ArmorLeatherChest", Tex(Live(host, "Player/attach_skin(Clone)").sharedMaterial));
+        // Dragging right brings the front round to the right, on the character as on a copy.
+        var preview = Host.Field<PlayerPreviewRenderer>(DyeYourGearPlugin.Instance!, "playerPreview");
+        var camera = Host.Field<Camera>(preview, "camera");
+        float Right(Vector3 front) => camera.transform.InverseTransformPoint(camera.transform.position + front).x;
+        host.Run("mouse down 1400 500", "mouse drag 1430 500", "mouse up 1430 500");
+        Assert.True(Right(host.Player.transform.forward) > 0f);
         // The spare helmet: a copy at the head mount in place of the worn one.
         host.Run("click 625 427");
         Assert.Equal(new[] { "Player/body", "Player/attach_skin(Clone)", "Player/Head/DYG_PreviewOnlyWeapon/attach" }, Paths());
@@ -39,9 +45,7 @@ public class PreviewTests
         Assert.Equal(new[] { "DYG_StandaloneItemPreview/attach" }, Paths());
         Assert.StartsWith("DYG_Preview", Tex(Camera.lastDrawn[0].materials[0]));
         Assert.Equal("SwordIron", Tex(Live(host, "RightHand/attach(Clone)").sharedMaterial));
-        var preview = Host.Field<PlayerPreviewRenderer>(DyeYourGearPlugin.Instance!, "playerPreview");
         float Yaw() => Host.Field<float>(preview, "previewYaw");
-        var camera = Host.Field<Camera>(preview, "camera");
         Assert.Equal(0.475f * 1.12f, camera.orthographicSize, 3);
         Near(new Vector3(0f, 1000.22f, 4f), camera.transform.position);
         // The fire arrow has no model: its projectile's.
@@ -54,6 +58,7 @@ public class PreviewTests
         Assert.NotSame(last, Camera.lastDrawn);
         last = Camera.lastDrawn; host.Run("mouse up 1500 500", "frame");
         Assert.Equal(65f, Yaw(), 3);
+        Assert.True(Right(Host.Field<GameObject>(preview, "weaponVisual").transform.forward) > 0f);
         Assert.Same(last, Camera.lastDrawn);
         host.Run("trigger right 1", "trigger right 0");
         Assert.Equal(65f + 105f / 60f, Yaw(), 3);
