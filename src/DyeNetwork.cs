@@ -1,6 +1,5 @@
 using HarmonyLib;
 using System.Reflection;
-using UnityEngine;
 
 namespace DyeYourGear
 {
