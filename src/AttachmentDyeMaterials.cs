@@ -34,7 +34,7 @@ static class AttachmentDyeMaterials {
   /// Destroyed materials are skipped but still dropped from the table.
   /// </summary>
   internal static void Clear() {
-    foreach (var item in Originals) { if (!item.Key) continue; foreach (var pair in item.Value.Textures) item.Key.SetTexture(pair.Key, pair.Value); foreach (var pair in item.Value.Colours) item.Key.SetColor(pair.Key, pair.Value); }
+    foreach (var entry in Originals) { if (!entry.Key) continue; foreach (var pair in entry.Value.Textures) entry.Key.SetTexture(pair.Key, pair.Value); foreach (var pair in entry.Value.Colours) entry.Key.SetColor(pair.Key, pair.Value); }
     Originals.Clear();
   }
 }

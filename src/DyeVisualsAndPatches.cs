@@ -41,7 +41,7 @@ internal static class DyeVisuals
     private static readonly FieldInfo LegTexture = AccessTools.Field(typeof(VisEquipment), "s_legsTex");
     private static readonly Dictionary<string, Texture2D> Textures = new();
     private static readonly Dictionary<int, PreviewTextureData> PreviewTextures = new();
-    private static readonly Dictionary<VisEquipment, int[]> Last = new();
+    private static readonly Dictionary<VisEquipment, int[]> LastSignatures = new();
     private static bool warned;
     internal static void Update(VisEquipment equipment)
     {
@@ -62,7 +62,7 @@ internal static class DyeVisuals
         if (!player) return;
         var equipment = player.GetComponent<VisEquipment>();
         if (!equipment) return;
-        Last.Remove(equipment);
+        LastSignatures.Remove(equipment);
         Update(equipment);
     }
     internal static void RenderPreview(Player player, ItemDrop.ItemData item, int packed, Action render)
@@ -149,24 +149,24 @@ internal static class DyeVisuals
         }
         else
         {
-            var z = view.GetZDO();
-            utility = z.GetInt("DYG.Utility");
-            trinket = z.GetInt("DYG.Trinket");
-            chest = z.GetInt("DYG.Chest");
-            leg = z.GetInt("DYG.Legs");
-            helmet = z.GetInt("DYG.Helmet");
-            shoulder = z.GetInt("DYG.Shoulder");
-            right = z.GetInt("DYG.Right");
-            left = z.GetInt("DYG.Left");
-            hiddenRight = z.GetInt("DYG.RightBack");
-            hiddenLeft = z.GetInt("DYG.LeftBack");
+            var zdo = view.GetZDO();
+            utility = zdo.GetInt("DYG.Utility");
+            trinket = zdo.GetInt("DYG.Trinket");
+            chest = zdo.GetInt("DYG.Chest");
+            leg = zdo.GetInt("DYG.Legs");
+            helmet = zdo.GetInt("DYG.Helmet");
+            shoulder = zdo.GetInt("DYG.Shoulder");
+            right = zdo.GetInt("DYG.Right");
+            left = zdo.GetInt("DYG.Left");
+            hiddenRight = zdo.GetInt("DYG.RightBack");
+            hiddenLeft = zdo.GetInt("DYG.LeftBack");
         }
         // The order here is fixed because ApplyBody below reads hashes by position.
         var signature = new[] { chest, leg, helmet, shoulder, right, left, hiddenRight, hiddenLeft, Value(ChestHash, equipment), Value(LegHash, equipment), Value(HelmetHash, equipment), Value(ShoulderHash, equipment), Value(RightHash, equipment), Value(LeftHash, equipment), Value(RightBackHash, equipment), Value(LeftBackHash, equipment), utility, trinket, Value(UtilityHash, equipment), Value(TrinketHash, equipment) };
         // This skips all the work while nothing has changed. The signature holds the item hashes
         // as well as the colours, so swapping gear with the same colour still triggers a reapply.
         // Refresh removes the entry to force one.
-        if (Last.TryGetValue(equipment, out var old) && Equal(old, signature)) return;
+        if (LastSignatures.TryGetValue(equipment, out var old) && Equal(old, signature)) return;
         ApplyObjects(UtilityObjects.GetValue(equipment) as List<GameObject>, utility);
         ApplyObjects(TrinketObjects.GetValue(equipment) as List<GameObject>, trinket);
         ApplyObjects(ChestObjects.GetValue(equipment) as List<GameObject>, chest);
@@ -181,7 +181,7 @@ internal static class DyeVisuals
         // that array would break these lookups.
         if (ChestTexture != null) ApplyBody(equipment, signature[8], (int)ChestTexture.GetValue(null), chest);
         if (LegTexture != null) ApplyBody(equipment, signature[9], (int)LegTexture.GetValue(null), leg);
-        Last[equipment] = signature;
+        LastSignatures[equipment] = signature;
     }
     private static int Value(FieldInfo field, object instance) => field == null ? 0 : (int)field.GetValue(instance);
     private static bool Equal(int[] left, int[] right)
@@ -193,7 +193,7 @@ internal static class DyeVisuals
     private static void ApplyObjects(List<GameObject> objects, int packed, bool preview = false)
     {
         if (objects == null) return;
-        foreach (GameObject item in objects) ApplyObject(item, packed, preview);
+        foreach (GameObject obj in objects) ApplyObject(obj, packed, preview);
     }
     internal static void ApplyObject(GameObject obj, int packed, bool preview = false)
     {
@@ -216,11 +216,11 @@ internal static class DyeVisuals
         var prefab = ObjectDB.instance.GetItemPrefab(hash);
         var item = prefab ? prefab.GetComponent<ItemDrop>() : null;
         var armor = item != null ? item.m_itemData.m_shared.m_armorMaterial : null;
-        var base_ = armor ? armor.GetTexture(property) : null;
-        if (!base_) return;
+        var baseTexture = armor ? armor.GetTexture(property) : null;
+        if (!baseTexture) return;
         // With packed 0 the item's own base texture goes back on the body. This undoes an earlier
         // dye.
-        body.material.SetTexture(property, packed == 0 ? base_ : (preview ? TintPreview(base_, packed) : Tint(base_, packed)));
+        body.material.SetTexture(property, packed == 0 ? baseTexture : (preview ? TintPreview(baseTexture, packed) : Tint(baseTexture, packed)));
     }
     private static Texture2D TintPreview(Texture source, int packed)
     {
@@ -289,12 +289,12 @@ internal static class DyeVisuals
     {
         AttachmentDyeMaterials.Clear();
         // Bodies get their armour's own textures back, as the attached pieces do above.
-        foreach (var equipment in Last.Keys) if (equipment) { if (ChestTexture != null) ApplyBody(equipment, Value(ChestHash, equipment), (int)ChestTexture.GetValue(null), 0); if (LegTexture != null) ApplyBody(equipment, Value(LegHash, equipment), (int)LegTexture.GetValue(null), 0); }
+        foreach (var equipment in LastSignatures.Keys) if (equipment) { if (ChestTexture != null) ApplyBody(equipment, Value(ChestHash, equipment), (int)ChestTexture.GetValue(null), 0); if (LegTexture != null) ApplyBody(equipment, Value(LegHash, equipment), (int)LegTexture.GetValue(null), 0); }
         foreach (var value in Textures.Values) if (value) UnityEngine.Object.Destroy(value);
         foreach (var value in PreviewTextures.Values) if (value.Texture) UnityEngine.Object.Destroy(value.Texture);
-        // Last is cleared as well, so the next Update reapplies everything instead of pointing at
-        // destroyed textures.
-        Textures.Clear(); PreviewTextures.Clear(); Last.Clear();
+        // LastSignatures is cleared as well, so the next Update reapplies everything instead of
+        // pointing at destroyed textures.
+        Textures.Clear(); PreviewTextures.Clear(); LastSignatures.Clear();
     }
 }
 

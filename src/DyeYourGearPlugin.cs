@@ -192,9 +192,9 @@ public sealed class DyeYourGearPlugin : BaseUnityPlugin
         else if (held != 0 && (held != stickDirection || Time.unscaledTime >= repeatAt)) { Navigate(held); repeatAt = Time.unscaledTime + (held != stickDirection ? 0.4f : 0.18f); }
         stickDirection = held;
 
-        bool bumperDown = ZInput.GetButtonDown("JoyLBumper") || Input.GetKeyDown(KeyCode.Minus) || Input.GetKeyDown(KeyCode.KeypadMinus);
+        bool brightnessDown = ZInput.GetButtonDown("JoyLBumper") || Input.GetKeyDown(KeyCode.Minus) || Input.GetKeyDown(KeyCode.KeypadMinus);
         bool brightnessUp = ZInput.GetButtonDown("JoyRBumper") || Input.GetKeyDown(KeyCode.Equals) || Input.GetKeyDown(KeyCode.KeypadPlus);
-        bool controllingBrightness = bumperDown || brightnessUp || ZInput.GetButton("JoyLBumper") || ZInput.GetButton("JoyRBumper");
+        bool controllingBrightness = brightnessDown || brightnessUp || ZInput.GetButton("JoyLBumper") || ZInput.GetButton("JoyRBumper");
         float hueX = ZInput.GetJoyRightStickX(), hueY = ZInput.GetJoyRightStickY();
         if (!controllingBrightness && !Input.GetMouseButton(0) && !playerPreview.IsDragging && (Mathf.Abs(hueX) > 0.25f || Mathf.Abs(hueY) > 0.25f))
         {
@@ -216,9 +216,9 @@ public sealed class DyeYourGearPlugin : BaseUnityPlugin
             previewDirty = true;
         }
         // Pressing decrease and increase together cancels out.
-        if (bumperDown != brightnessUp)
+        if (brightnessDown != brightnessUp)
         {
-            float changed = DyePickerControls.AdjustBrightness(value, bumperDown ? -0.08f : 0.08f);
+            float changed = DyePickerControls.AdjustBrightness(value, brightnessDown ? -0.08f : 0.08f);
             if (changed != value) { value = changed; previewDirty = true; }
         }
         float rotation = ZInput.GetJoyRTrigger() - ZInput.GetJoyLTrigger();
@@ -347,9 +347,9 @@ public sealed class DyeYourGearPlugin : BaseUnityPlugin
         // Ceiling division over 4 columns of 104 px cells. The content is never shorter than 370
         // px.
         int rows = (gear.Count + 4 - 1) / 4;
-        Rect svRect = new Rect(30f, 145f, 445f, 380f);
+        Rect scrollViewRect = new Rect(30f, 145f, 445f, 380f);
         Rect content = new Rect(0f, 0f, 420f, Mathf.Max(370f, rows * 104f));
-        scroll = GUI.BeginScrollView(svRect, scroll, content);
+        scroll = GUI.BeginScrollView(scrollViewRect, scroll, content);
         for (int i = 0; i < gear.Count; i++)
         {
             int column = i % 4, row = i / 4;
