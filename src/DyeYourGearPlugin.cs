@@ -265,7 +265,7 @@ public sealed class DyeYourGearPlugin : BaseUnityPlugin
     {
         // Favourite slots wrap around all 6. Adding 6 keeps the result non-negative, so moving
         // left from slot 0 gives slot 5.
-        if (favouritesMode) selectedFavourite = (selectedFavourite + (dir is 1 or 3 ? -1 : 1) + 6) % 6;
+        if (favouritesMode) selectedFavourite = (selectedFavourite + (dir is 1 or 3 ? -1 : 1) + DyeFavourites.Slots) % DyeFavourites.Slots;
         else MoveGrid(dir == 1 ? -1 : dir == 2 ? 1 : 0, dir == 3 ? -1 : dir == 4 ? 1 : 0);
     }
 
@@ -410,7 +410,7 @@ public sealed class DyeYourGearPlugin : BaseUnityPlugin
     private void DrawFavourites()
     {
         GUI.Label(new Rect(500f, 670f, 540f, 30f), controllerCursor ? (favouritesMode ? "Favourites — A try · Y save · X clear · B back" : "Y · Favourite colours") : "Favourite colours — click a swatch to try", tipHeaderStyle);
-        for (int slot = 0; slot < 6; slot++)
+        for (int slot = 0; slot < DyeFavourites.Slots; slot++)
         {
             Rect cell = new Rect(500f + slot * 87f, 705f, 78f, 36f);
             bool filled = DyeFavourites.TryGet(Player.m_localPlayer, slot, out Color color);

@@ -88,7 +88,7 @@ internal sealed class PlayerPreviewRenderer {
       clonedLight.range = light.range; clonedLight.spotAngle = light.spotAngle; clonedLight.shadows = light.shadows;
       // The copied light is limited to the preview layer, matching the preview camera's culling
       // mask.
-      clonedLight.cullingMask = int.MinValue;
+      clonedLight.cullingMask = 1 << PreviewLayer;
     }
     // Inactive children are skipped unless asked for, so hidden variants of a model stay out of
     // the preview.
@@ -346,8 +346,8 @@ internal sealed class PlayerPreviewRenderer {
     camera.orthographic = true; camera.aspect = 680f / 1180f;
     camera.useOcclusionCulling = false;
     camera.nearClipPlane = 0.05f; camera.farClipPlane = 20f;
-    // int.MinValue sets only bit 31, so the camera sees nothing but PreviewLayer.
-    camera.cullingMask = int.MinValue;
+    // Only PreviewLayer's bit is set, so the camera sees nothing else.
+    camera.cullingMask = 1 << PreviewLayer;
     target = new RenderTexture(680, 1180, 24, RenderTextureFormat.ARGB32);
     target.name = "DyeYourGear_PlayerPreview"; target.hideFlags = HideFlags.HideAndDontSave;
     target.Create(); camera.targetTexture = target;
