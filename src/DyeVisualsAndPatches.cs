@@ -388,7 +388,7 @@ internal static class ArrowStackContextPatch
         internal ItemDrop.ItemData Item;
         internal string OldColour;
     }
-    private static System.Collections.Generic.IEnumerable<MethodBase> TargetMethods()
+    private static IEnumerable<MethodBase> TargetMethods()
     {
         yield return AccessTools.Method(typeof(Inventory), "AddItem", new[] { typeof(ItemDrop.ItemData) });
         yield return AccessTools.Method(typeof(Inventory), "AddItem", new[] { typeof(ItemDrop.ItemData), typeof(Vector2i) });

@@ -323,7 +323,7 @@ internal sealed class PlayerPreviewRenderer {
     bool selectionChanged = packed != lastColour || item != lastItem || rotationChanged;
     // The texture is redrawn only on Repaint, at once on a change of colour, item or rotation, and
     // otherwise at most every 0.08 seconds.
-    if (UnityEngine.Event.current.type == EventType.Repaint && player && (selectionChanged || Time.unscaledTime >= nextRender)) {
+    if (e.type == EventType.Repaint && player && (selectionChanged || Time.unscaledTime >= nextRender)) {
       lastColour = packed;
       lastItem = item;
       rotationChanged = false;
