@@ -11,18 +11,15 @@ internal static class DyeData {
 
   internal static bool TryGet(ItemDrop.ItemData item, out Color color) {
     color = Color.white;
-    string value;
     // Missing or malformed values leave the item treated as undyed, returning white.
-    if (item == null || !item.m_customData.TryGetValue("DyeYourGear.Color", out value) || value.Length != 6) return false;
-    int result;
-    if (!int.TryParse(value, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out result)) return false;
+    if (item == null || !item.m_customData.TryGetValue("DyeYourGear.Color", out string value) || value.Length != 6) return false;
+    if (!int.TryParse(value, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out int result)) return false;
     color = new Color(((result >> 16) & 0xff) / 255f, ((result >> 8) & 0xff) / 255f, (result & 0xff) / 255f, 1f);
     return true;
   }
 
   internal static int Pack(ItemDrop.ItemData item) {
-    Color color;
-    if (!TryGet(item, out color)) return 0;
+    if (!TryGet(item, out Color color)) return 0;
     Color32 c = color;
     // Alpha distinguishes black dye from an undyed item.
     return (1 << 24) | (c.r << 16) | (c.g << 8) | c.b;

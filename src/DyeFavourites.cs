@@ -15,7 +15,7 @@ static class DyeFavourites {
     colour = Color.white;
     if (slot < 0 || slot >= Slots) return false;
     // Only exactly six hex digits are accepted; anything else reads as an empty slot.
-    var data = Data(player); string value; if (data == null || !data.TryGetValue(Prefix + slot, out value) || value == null || value.Length != 6) return false;
+    var data = Data(player); if (data == null || !data.TryGetValue(Prefix + slot, out string value) || value == null || value.Length != 6) return false;
     if (!int.TryParse(value, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var rgb)) return false;
     // "FF8000" gives red 1, green about 0.5 and blue 0; alpha is always 1.
     colour = new Color(((rgb >> 16) & 0xff) / 255f, ((rgb >> 8) & 0xff) / 255f, (rgb & 0xff) / 255f, 1f);
