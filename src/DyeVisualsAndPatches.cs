@@ -150,16 +150,16 @@ internal static class DyeVisuals
         else
         {
             var zdo = view.GetZDO();
-            utility = zdo.GetInt("DYG.Utility");
-            trinket = zdo.GetInt("DYG.Trinket");
-            chest = zdo.GetInt("DYG.Chest");
-            leg = zdo.GetInt("DYG.Legs");
-            helmet = zdo.GetInt("DYG.Helmet");
-            shoulder = zdo.GetInt("DYG.Shoulder");
-            right = zdo.GetInt("DYG.Right");
-            left = zdo.GetInt("DYG.Left");
-            hiddenRight = zdo.GetInt("DYG.RightBack");
-            hiddenLeft = zdo.GetInt("DYG.LeftBack");
+            utility = zdo.GetInt(DyeNetwork.Utility);
+            trinket = zdo.GetInt(DyeNetwork.Trinket);
+            chest = zdo.GetInt(DyeNetwork.Chest);
+            leg = zdo.GetInt(DyeNetwork.Legs);
+            helmet = zdo.GetInt(DyeNetwork.Helmet);
+            shoulder = zdo.GetInt(DyeNetwork.Shoulder);
+            right = zdo.GetInt(DyeNetwork.Right);
+            left = zdo.GetInt(DyeNetwork.Left);
+            hiddenRight = zdo.GetInt(DyeNetwork.RightBack);
+            hiddenLeft = zdo.GetInt(DyeNetwork.LeftBack);
         }
         // The order here is fixed because ApplyBody below reads hashes by position.
         var signature = new[] { chest, leg, helmet, shoulder, right, left, hiddenRight, hiddenLeft, Value(ChestHash, equipment), Value(LegHash, equipment), Value(HelmetHash, equipment), Value(ShoulderHash, equipment), Value(RightHash, equipment), Value(LeftHash, equipment), Value(RightBackHash, equipment), Value(LeftBackHash, equipment), utility, trinket, Value(UtilityHash, equipment), Value(TrinketHash, equipment) };
