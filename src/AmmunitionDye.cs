@@ -36,13 +36,13 @@ static class ArrowColourPreferences {
     if (!DyeYourGearPlugin.IsArrow(item)) return; var stored = Data(player); if (stored == null || !stored.TryGetValue(Key(item), out var value)) return;
     // "default" is stored instead of deleting the key, so an explicit reset overrides the item's
     // own colour.
-    if (value == "default") { item.m_customData.Remove("DyeYourGear.Color"); return; }
-    item.m_customData["DyeYourGear.Color"] = value;
+    if (value == "default") { item.m_customData.Remove(DyeYourGearPlugin.ColorKey); return; }
+    item.m_customData[DyeYourGearPlugin.ColorKey] = value;
   }
   internal static void Set(Player player, ItemDrop.ItemData item, bool remove) {
     var stored = Data(player); if (stored == null) return;
     // When not removing, the item must already carry a colour, or the indexer throws.
-    stored[Key(item)] = remove ? "default" : item.m_customData["DyeYourGear.Color"];
+    stored[Key(item)] = remove ? "default" : item.m_customData[DyeYourGearPlugin.ColorKey];
     foreach (var other in player.GetInventory().GetAllItems()) if (DyeYourGearPlugin.IsArrow(other) && Key(other) == Key(item)) Apply(player, other);
   }
   internal static void Restore(Player player) { if (!player) return; foreach (var item in player.GetInventory().GetAllItems()) Apply(player, item); }
@@ -51,6 +51,6 @@ static class ArrowColourPreferences {
     // Keys are copied first because assigning values while enumerating the dictionary would throw.
     foreach (var key in new List<string>(stored.Keys)) if (key.StartsWith(prefix, System.StringComparison.Ordinal)) stored[key] = "default";
     // Arrows held but never set still get a "default" entry.
-    foreach (var item in player.GetInventory().GetAllItems()) if (DyeYourGearPlugin.IsArrow(item)) { stored[Key(item)] = "default"; item.m_customData.Remove("DyeYourGear.Color"); }
+    foreach (var item in player.GetInventory().GetAllItems()) if (DyeYourGearPlugin.IsArrow(item)) { stored[Key(item)] = "default"; item.m_customData.Remove(DyeYourGearPlugin.ColorKey); }
   }
 }

@@ -28,7 +28,7 @@ namespace DyeYourGear
                 var db = ObjectDB.instance;
                 if (!db) return;
                 // Registers again when the database was rebuilt or lost the prefab or recipe.
-                if (!prefab || db.GetItemPrefab("DyeBottle") != prefab || !recipe || !db.m_recipes.Contains(recipe))
+                if (!prefab || db.GetItemPrefab(DyeYourGearPlugin.BottlePrefab) != prefab || !recipe || !db.m_recipes.Contains(recipe))
                     Register(db);
                 if (!recipe || !recipe.m_enabled) ConfigureRecipe(db);
 
@@ -69,7 +69,7 @@ namespace DyeYourGear
                 prefabRoot.SetActive(false);
                 UnityEngine.Object.DontDestroyOnLoad(prefabRoot);
                 prefab = UnityEngine.Object.Instantiate(carrier, prefabRoot.transform, false);
-                prefab.name = "DyeBottle";
+                prefab.name = DyeYourGearPlugin.BottlePrefab;
                 prefab.SetActive(true);
                 var drop = prefab.GetComponent<ItemDrop>();
                 var source = drop.m_itemData.m_shared;

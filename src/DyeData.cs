@@ -6,13 +6,13 @@ internal static class DyeData {
   internal static void Set(ItemDrop.ItemData item, Color color) {
     Color32 c = color;
     // Stored as six hex digits, RRGGBB; alpha is not saved.
-    item.m_customData["DyeYourGear.Color"] = c.r.ToString("X2") + c.g.ToString("X2") + c.b.ToString("X2");
+    item.m_customData[DyeYourGearPlugin.ColorKey] = c.r.ToString("X2") + c.g.ToString("X2") + c.b.ToString("X2");
   }
 
   internal static bool TryGet(ItemDrop.ItemData item, out Color color) {
     color = Color.white;
     // Missing or malformed values leave the item treated as undyed, returning white.
-    if (item == null || !item.m_customData.TryGetValue("DyeYourGear.Color", out string value) || value.Length != 6) return false;
+    if (item == null || !item.m_customData.TryGetValue(DyeYourGearPlugin.ColorKey, out string value) || value.Length != 6) return false;
     if (!int.TryParse(value, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out int result)) return false;
     color = new Color(((result >> 16) & 0xff) / 255f, ((result >> 8) & 0xff) / 255f, (result & 0xff) / 255f, 1f);
     return true;

@@ -46,7 +46,7 @@ namespace DyeYourGear
             foreach (var item in player.GetInventory().GetAllItems())
             {
                 // Only six-character colours are stored.
-                if (!item.m_customData.TryGetValue("DyeYourGear.Color", out string color) || color.Length != 6) continue;
+                if (!item.m_customData.TryGetValue(DyeYourGearPlugin.ColorKey, out string color) || color.Length != 6) continue;
                 data[ItemKey(item)] = color;
             }
         }
@@ -60,9 +60,9 @@ namespace DyeYourGear
             foreach (var item in player.GetInventory().GetAllItems())
             {
                 // An item's own colour always wins; the backup only fills in a missing one.
-                if (!item.m_customData.ContainsKey("DyeYourGear.Color") && data.TryGetValue(ItemKey(item), out string color) && color.Length == 6)
+                if (!item.m_customData.ContainsKey(DyeYourGearPlugin.ColorKey) && data.TryGetValue(ItemKey(item), out string color) && color.Length == 6)
                 {
-                    item.m_customData["DyeYourGear.Color"] = color;
+                    item.m_customData[DyeYourGearPlugin.ColorKey] = color;
                     restored = true;
                 }
             }

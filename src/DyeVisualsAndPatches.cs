@@ -397,7 +397,7 @@ internal static class ArrowStackContextPatch
     private static void Prefix(Inventory __instance, ItemDrop.ItemData __0, out State __state)
     {
         string oldColour = null;
-        if (__0 != null) __0.m_customData.TryGetValue("DyeYourGear.Color", out oldColour);
+        if (__0 != null) __0.m_customData.TryGetValue(DyeYourGearPlugin.ColorKey, out oldColour);
         __state = new State { Previous = Incoming, Item = __0, OldColour = oldColour };
         Incoming = __0;
         // Colour preferences are only applied to items entering the local player's own inventory.
@@ -415,8 +415,8 @@ internal static class ArrowStackContextPatch
         // before the prefix ran. A failed add therefore does not leave a changed colour behind.
         if (__state.Item != null && !__instance.GetAllItems().Contains(__state.Item))
         {
-            if (__state.OldColour == null) __state.Item.m_customData.Remove("DyeYourGear.Color");
-            else __state.Item.m_customData["DyeYourGear.Color"] = __state.OldColour;
+            if (__state.OldColour == null) __state.Item.m_customData.Remove(DyeYourGearPlugin.ColorKey);
+            else __state.Item.m_customData[DyeYourGearPlugin.ColorKey] = __state.OldColour;
         }
     }
 }

@@ -584,7 +584,7 @@ public sealed class DyeYourGearPlugin : BaseUnityPlugin
     {
         // A bottle is recognised by a custom-data marker, by its display name, or by its drop
         // prefab name.
-        if (item != null && item.m_customData.ContainsKey("DyeYourGear.Bottle")) return true;
+        if (item != null && item.m_customData.ContainsKey(DyeBottle.MarkerKey)) return true;
         if (item == null) return false;
         if (item.m_shared != null && string.Equals(item.m_shared.m_name, "Dye Bottle", StringComparison.Ordinal)) return true;
         if (!item.m_dropPrefab) return false;
